@@ -10,7 +10,7 @@ namespace PrintCode;
 /// </summary>
 public static class ErrorHandler
 {
-    private const string ERROR_DAT = "./Data/error.dat";
+    private const string ERROR_DAT = "./data/error.dat";
 
     /// <summary>
     /// Only file-system failures are logged; any other exception type propagates to the caller.

@@ -35,7 +35,7 @@ public static class Logger
     {
         // Messages pass when LogLevel is at or below their level, so raising LogLevel hides
         // lower-severity output.
-        if (LogLevel <= LogLevel.VerboseLevel) CoreLogger.Verbose(message, o1, o2, o3);
+        if (LogLevel <= LogLevel.Trace) CoreLogger.Verbose(message, o1, o2, o3);
     }
 
     [PublicAPI]

@@ -23,7 +23,7 @@ public class PrintCodeMaster : IDisposable
     public const string CODE_DAT = "./data/code.dat";
     public const string UID_DAT = "./data/uid.dat";
 
-    [CanBeNull] private ICardPrinter _printer;
+    [CanBeNull] private CardPrinter _printer;
 
     private readonly List<SCardKey> _keys = new();
     /// <summary>
@@ -98,7 +98,7 @@ public class PrintCodeMaster : IDisposable
         Logger.Info("Printer SDK Version: {v}", _printer.GetSdkVersion());
 
         // connect to printer
-        if (_printer.Connect().Level == ResponseLevel.ERROR)
+        if (_printer.Connect().IsError())
         {
             Logger.Error("Printer {printerName} could not be connected.", printerName);
             ErrorHandler.WriteError(ErrorCode.PrinterSessionError);
@@ -107,16 +107,16 @@ public class PrintCodeMaster : IDisposable
 
         // get printer status
         var status = _printer.GetPrinterStatus();
-        if (status.Level == ResponseLevel.ERROR)
+        if (status.IsError())
         {
-            Logger.Error("Printer {printerName} status is {code} {msg}.", printerName, status.Code,
+            Logger.Error("Printer {printerName} status is {code} {msg}.", printerName, status.DeviceStatus,
                 status.Message);
             // Unlike the other failures here, no status file is written, so the caller's own
             // WriteError decides what is reported.
             return ErrorCode.PrinterOffline;
         }
 
-        Logger.Info("Printer {printerName} status is {code} {msg}.", printerName, status.Code, status.Message);
+        Logger.Info("Printer {printerName} status is {code} {msg}.", printerName, status.DeviceStatus, status.Message);
         return ErrorCode.Success;
     }
 

@@ -166,7 +166,7 @@ namespace libCardPrinter.PrinterAPI.Idp
             return Helpers.GetResponse(err); 
         }
 
-        private S70Status GetModuleStatus(byte moduleId)
+        private Data.S70Status GetModuleStatus(byte moduleId)
         {
             CheckHandle();
             var err = IdpS70Sdk.GetStatus(_handle, moduleId, out var status);
@@ -174,7 +174,7 @@ namespace libCardPrinter.PrinterAPI.Idp
             // GetPrinterStatus carry on through the remaining modules.
             if (err != IdpS70Sdk.SM_SUCCESS)
             {
-                return new S70Status
+                return new Data.S70Status
                 {
                     ModuleId = moduleId,
                     Status = -1

@@ -6,6 +6,8 @@ using System.Text;
 
 namespace libCardPrinter.PrinterAPI.Evolis.Managed
 {
+    using Helpers = libCardPrinter.Helpers;
+
     /// <summary>
     /// JSON-RPC client for the printer service reached through a named pipe on the local machine.
     /// </summary>
