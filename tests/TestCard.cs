@@ -18,10 +18,13 @@ internal static class TestCard
     [DllImport("libc", EntryPoint = "setenv")]
     private static extern int SetEnv(string name, string value, int overwrite);
 
-    public static string Place(string firstLine)
+    /// <summary>
+    /// A card file from its lines: the first gives type and UID, any further ones its memory.
+    /// </summary>
+    public static string Place(params string[] lines)
     {
         var path = Path.Combine(Path.GetTempPath(), $"printcode-card-{Guid.NewGuid():N}.txt");
-        File.WriteAllText(path, firstLine + "\n");
+        File.WriteAllLines(path, lines);
         SetEnv("WINSCARD_CARD", path, 1);
         return path;
     }
