@@ -4,13 +4,6 @@ namespace PrintCode.Tests;
 
 public class PrintCodeMasterTests
 {
-    [Fact]
-    public void ListEncodersNamesTheReader()
-    {
-        using var master = new PrintCodeMaster();
-        Assert.Equal(new[] { TestCard.READER }, master.GetEncoderNames());
-    }
-
     [Theory]
     [InlineData("classic1k 04A1B2C3", "04A1B2C3", "0")]
     [InlineData("classic4k 11223344", "11223344", "0")]

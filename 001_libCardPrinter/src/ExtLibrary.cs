@@ -67,7 +67,7 @@ namespace libCardPrinter {
             _ = GetModuleFileName(handle, builder, builder.Capacity);
             LibPath = builder.ToString();
             LibInfo = FileVersionInfo.GetVersionInfo(LibPath);
-            LibVersion = LibInfo.FileVersion.Replace(", ", ".");
+            LibVersion = LibInfo.FileVersion?.Replace(", ", ".") ?? "?";
         }
 
         /// <summary>

@@ -1,0 +1,96 @@
+/*
+ * Stand-in for magapi.dll, the Magicard SDK: a session on a printer device context (gdi32's
+ * CreateDC) with an Enduro behind it, connected by USB and ready. ID_FeedCard takes a card from
+ * the feeder to the chip or contactless encoder, ID_MoveCard moves it, ID_EjectCard ejects it; an
+ * eject with no card inside has nothing to do. State lives only in the process.
+ */
+#include <stdint.h>
+#include <stdlib.h>
+
+#define EXPORT __attribute__((visibility("default")))
+
+#define RETURN_SUCCESS 0
+#define RETURN_OPEN_PRINTER_ERROR -5
+#define RETURN_PARAM_ERROR -11
+#define RETURN_INVALID_SESSION -12
+#define STATUS_READY 0
+#define PORT_USB 1
+#define PRINTER_ENDURO 3
+#define CARD_POSITIONS 5 /* contact, contactless, magnetic encoder, eject, reject */
+
+typedef struct { int major, minor, build, private_; } sdk_version;
+typedef struct { int card_inside; int position; } session;
+
+EXPORT int ID_OpenSession(void *hdc, void **handle, uint8_t flags)
+{
+    (void)flags;
+    if (!hdc)
+        return RETURN_OPEN_PRINTER_ERROR;
+    *handle = calloc(1, sizeof(session));
+    return RETURN_SUCCESS;
+}
+
+EXPORT int ID_CloseSession(void *handle)
+{
+    if (!handle)
+        return RETURN_INVALID_SESSION;
+    free(handle);
+    return RETURN_SUCCESS;
+}
+
+EXPORT int ID_PrinterStatus(void *handle)
+{
+    return handle ? STATUS_READY : RETURN_INVALID_SESSION;
+}
+
+EXPORT int ID_PrinterType(void *handle)
+{
+    return handle ? PRINTER_ENDURO : 0;
+}
+
+EXPORT int ID_ConnectionType(void *handle)
+{
+    return handle ? PORT_USB : 0;
+}
+
+/* The version of the SDK itself, so it needs no session. */
+EXPORT int ID_SDKVersion(void *handle, sdk_version *version)
+{
+    (void)handle;
+    *version = (sdk_version){ 1, 0, 0, 0 };
+    return RETURN_SUCCESS;
+}
+
+EXPORT int ID_FeedCard(void *handle, uint8_t mode, uint8_t param)
+{
+    session *s = handle;
+    (void)param;
+    if (!s)
+        return RETURN_INVALID_SESSION;
+    if (mode > 1) /* 0 chip encoder, 1 contactless encoder */
+        return RETURN_PARAM_ERROR;
+    s->card_inside = 1;
+    s->position = mode;
+    return RETURN_SUCCESS;
+}
+
+EXPORT int ID_MoveCard(void *handle, uint8_t position)
+{
+    session *s = handle;
+    if (!s)
+        return RETURN_INVALID_SESSION;
+    if (position >= CARD_POSITIONS)
+        return RETURN_PARAM_ERROR;
+    s->card_inside = position < 3;
+    s->position = position;
+    return RETURN_SUCCESS;
+}
+
+EXPORT int ID_EjectCard(void *handle)
+{
+    session *s = handle;
+    if (!s)
+        return RETURN_INVALID_SESSION;
+    s->card_inside = 0;
+    return RETURN_SUCCESS;
+}
