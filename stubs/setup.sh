@@ -13,9 +13,10 @@ fi
 
 make -s
 
-if ! lpstat -r > /dev/null 2>&1; then
+running() { [ "$(lpstat -r 2> /dev/null)" = "scheduler is running" ]; }
+if ! running; then
   cupsd
-  for _ in $(seq 50); do lpstat -r > /dev/null 2>&1 && break; sleep 0.1; done
+  for _ in $(seq 100); do running && break; sleep 0.1; done
 fi
 
 # queue and driver name (its description)
