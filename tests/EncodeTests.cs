@@ -35,10 +35,12 @@ public class EncodeTests
     private static string Line(string card, string prefix) =>
         File.ReadAllLines(card).Single(l => l.StartsWith(prefix + " "))[(prefix.Length + 1)..];
 
-    [Fact]
-    public void ClassicCardGetsDataAndNewKeysAndTakesASecondEncode()
+    [Theory]
+    [InlineData("classic1k")]
+    [InlineData("classic4k")]
+    public void ClassicCardGetsDataAndNewKeysAndTakesASecondEncode(string type)
     {
-        var card = TestCard.Place($"classic1k {CLASSIC_UID}");
+        var card = TestCard.Place($"{type} {CLASSIC_UID}");
         File.WriteAllText(PrintCodeMaster.CODE_DAT, ClassicData);
 
         Assert.Equal(ErrorCode.Success, Encode(CLASSIC_UID, KEY_A, KEY_B));

@@ -94,7 +94,6 @@ namespace libPCSC
                 WinSCard.SCardReleaseContext(_context);
             _card = 0;
             _context = 0;
-            GC.SuppressFinalize(this);
         }
     }
 }

@@ -12,7 +12,6 @@ namespace libPCSC
         private const string DLL_NAME = "winscard.dll";
 
         public const int SCARD_S_SUCCESS = 0;
-        public const int SCARD_E_TIMEOUT = unchecked((int)0x8010000A);
 
         public const uint SCARD_SCOPE_USER = 0;
         public const uint SCARD_SHARE_SHARED = 2;
