@@ -1,12 +1,12 @@
 /*
  * Stand-in for libevolis, the Evolis SDK: evolis_open_with_mode, evolis_close, evolis_get_state,
- * evolis_set_card_pos and evolis_version, with a ready printer behind the handle. It takes a card
- * from its feeder when asked to move one and none is inside, moves it to the asked position and
- * ejects or rejects it; an eject with no card inside has nothing to do. State lives only in the
- * process.
+ * evolis_set_card_pos and evolis_version, with a ready printer behind the handle: a card moves to
+ * any position the SDK defines, from the feeder to the encoders and out. It keeps no card state, so
+ * an eject in another process than the feed succeeds as well.
  */
 #include <stdint.h>
 #include <stdlib.h>
+#include <string.h>
 
 #define EXPORT __attribute__((visibility("default")))
 
@@ -17,12 +17,10 @@
 
 enum { POS_INSERT, POS_INSERTBACK, POS_INSERTEJECT, POS_EJECT, POS_REJECT, POS_CONTACT, POS_CONTACTLESS, POS_SCAN };
 
-typedef struct { int card_inside; int position; } printer;
-
 EXPORT void *evolis_open_with_mode(const char *name, int mode)
 {
     (void)mode;
-    return name && *name ? calloc(1, sizeof(printer)) : NULL;
+    return name && *name ? strdup(name) : NULL;
 }
 
 EXPORT void evolis_close(void *handle)
@@ -41,16 +39,7 @@ EXPORT int evolis_get_state(void *handle, uint32_t *major, uint32_t *minor)
 
 EXPORT int evolis_set_card_pos(void *handle, int position)
 {
-    printer *p = handle;
-    if (!p || position < POS_INSERT || position > POS_SCAN)
-        return EVOLIS_EPARAMS;
-    if (position == POS_EJECT || position == POS_REJECT || position == POS_INSERTEJECT) {
-        p->card_inside = 0;
-    } else if (position != POS_INSERTBACK) {
-        p->card_inside = 1;
-        p->position = position;
-    }
-    return EVOLIS_OK;
+    return handle && position >= POS_INSERT && position <= POS_SCAN ? EVOLIS_OK : EVOLIS_EPARAMS;
 }
 
 EXPORT const char *evolis_version(void)

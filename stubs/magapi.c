@@ -1,11 +1,12 @@
 /*
  * Stand-in for magapi.dll, the Magicard SDK: a session on a printer device context (gdi32's
  * CreateDC) with an Enduro behind it, connected by USB and ready. ID_FeedCard takes a card from
- * the feeder to the chip or contactless encoder, ID_MoveCard moves it, ID_EjectCard ejects it; an
- * eject with no card inside has nothing to do. State lives only in the process.
+ * the feeder to the chip or contactless encoder, ID_MoveCard moves it, ID_EjectCard ejects it. It
+ * keeps no card state, so an eject in another process than the feed succeeds as well.
  */
 #include <stdint.h>
 #include <stdlib.h>
+#include <string.h>
 
 #define EXPORT __attribute__((visibility("default")))
 
@@ -19,14 +20,13 @@
 #define CARD_POSITIONS 5 /* contact, contactless, magnetic encoder, eject, reject */
 
 typedef struct { int major, minor, build, private_; } sdk_version;
-typedef struct { int card_inside; int position; } session;
 
 EXPORT int ID_OpenSession(void *hdc, void **handle, uint8_t flags)
 {
     (void)flags;
     if (!hdc)
         return RETURN_OPEN_PRINTER_ERROR;
-    *handle = calloc(1, sizeof(session));
+    *handle = strdup(hdc); /* the printer's name, as gdi32's CreateDC made it */
     return RETURN_SUCCESS;
 }
 
@@ -63,34 +63,20 @@ EXPORT int ID_SDKVersion(void *handle, sdk_version *version)
 
 EXPORT int ID_FeedCard(void *handle, uint8_t mode, uint8_t param)
 {
-    session *s = handle;
     (void)param;
-    if (!s)
+    if (!handle)
         return RETURN_INVALID_SESSION;
-    if (mode > 1) /* 0 chip encoder, 1 contactless encoder */
-        return RETURN_PARAM_ERROR;
-    s->card_inside = 1;
-    s->position = mode;
-    return RETURN_SUCCESS;
+    return mode > 1 ? RETURN_PARAM_ERROR : RETURN_SUCCESS; /* 0 chip encoder, 1 contactless encoder */
 }
 
 EXPORT int ID_MoveCard(void *handle, uint8_t position)
 {
-    session *s = handle;
-    if (!s)
+    if (!handle)
         return RETURN_INVALID_SESSION;
-    if (position >= CARD_POSITIONS)
-        return RETURN_PARAM_ERROR;
-    s->card_inside = position < 3;
-    s->position = position;
-    return RETURN_SUCCESS;
+    return position >= CARD_POSITIONS ? RETURN_PARAM_ERROR : RETURN_SUCCESS;
 }
 
 EXPORT int ID_EjectCard(void *handle)
 {
-    session *s = handle;
-    if (!s)
-        return RETURN_INVALID_SESSION;
-    s->card_inside = 0;
-    return RETURN_SUCCESS;
+    return handle ? RETURN_SUCCESS : RETURN_INVALID_SESSION;
 }

@@ -1,9 +1,8 @@
 /*
  * Stand-in for SeaorySDK.dll, the Seaory SDK, loaded through kernel32's LoadLibraryEx:
  * SOY_PR_ExecCommandW, SOY_PR_GetPrinterStatusW and SOY_PR_SdkVersionW (UTF-16 strings), with a
- * ready printer behind every name. Card movement commands take a card from the hopper when none is
- * inside, move it and eject it; an eject with no card inside has nothing to do. State lives only
- * in the process.
+ * ready printer behind every name: every card movement command the SDK defines succeeds. It keeps
+ * no card state, so an eject in another process than the feed succeeds as well.
  */
 #include <stdint.h>
 
@@ -18,19 +17,10 @@ enum {
     CMD_MOVE_CARD_TO_STANDBY_FRONT, CMD_MOVE_CARD_TO_FRONT, CMD_MOVE_CARD_TO_PREPARE
 };
 
-static int card_inside, card_position;
-
 EXPORT uint32_t SOY_PR_ExecCommandW(const uint16_t *printer, uint32_t command)
 {
     if (!printer || !printer[0] || command < CMD_MOVE_CARD_TO_HOPPER || command > CMD_MOVE_CARD_TO_PREPARE)
         return SOY_COMMAND_PARAMETER_WRONG;
-    if (command == CMD_MOVE_CARD_TO_HOPPER || command == CMD_MOVE_CARD_TO_REJECT_BOX_FRONT ||
-        command == CMD_MOVE_CARD_TO_REJECT_BOX_DOWN || command == CMD_MOVE_CARD_TO_FRONT) {
-        card_inside = 0;
-    } else {
-        card_inside = 1;
-        card_position = command;
-    }
     return SOY_OK;
 }
 

@@ -1,9 +1,9 @@
 /*
  * Stand-in for SmartComm70.dll, the IDP SMART-70 SDK: one device, "IDP SMART-70 Card Printer" with
  * the id "S70-STANDIN", built from an input hopper (0x10), an encoder (0x30), the printer (0x40)
- * and a stacker (0x70), all connected and ready. Card movements need the preemption; a move from
- * the hopper, or of no card, takes a card from the hopper; an eject with no card inside has
- * nothing to do. Structs as the maker declares them (UTF-16 strings). State lives only in the
+ * and a stacker (0x70), all connected and ready. Card movements need the preemption and modules
+ * the device has; no card state is kept, so an eject in another process than the feed succeeds as
+ * well. Structs as the maker declares them (UTF-16 strings). The preemption lives only in the
  * process.
  */
 #include <stdint.h>
@@ -29,7 +29,7 @@ static const char NAME[] = "IDP SMART-70 Card Printer";
 static const char ID[] = "S70-STANDIN";
 static const uint8_t MODULES[] = { 0x10, 0x30, 0x40, 0x70 };
 
-typedef struct { intptr_t preemption; int card_inside; uint8_t module; int position; } device;
+typedef struct { intptr_t preemption; } device;
 
 static void put(WCHAR *target, const char *text)
 {
@@ -160,42 +160,28 @@ EXPORT uint32_t Smart70_ReleasePreemption(void *handle, intptr_t id)
 EXPORT uint32_t Smart70_CardMove2(void *handle, uint8_t from, uint8_t from_options, uint8_t to, uint8_t to_options,
                                   int options)
 {
-    device *d = handle;
-    uint32_t err = check(d, 1);
+    uint32_t err = check(handle, 1);
     (void)from_options; (void)to_options; (void)options;
     if (err != SM_SUCCESS)
         return err;
-    if (!has_module(from) || !has_module(to))
-        return SM_MODULE_NOT_EXIST;
-    d->card_inside = 1;
-    d->module = to;
-    return SM_SUCCESS;
+    return has_module(from) && has_module(to) ? SM_SUCCESS : SM_MODULE_NOT_EXIST;
 }
 
 /* Positions 1 magnetic, 2 contact, 3 contactless; module 0 is wherever the card is. */
 EXPORT uint32_t Smart70_CardMovePosition(void *handle, uint8_t module, int position)
 {
-    device *d = handle;
-    uint32_t err = check(d, 1);
+    uint32_t err = check(handle, 1);
     if (err != SM_SUCCESS)
         return err;
     if (position < 1 || position > 3)
         return SM_INVALID_PARAMETER;
-    if (module && !has_module(module))
-        return SM_MODULE_NOT_EXIST;
-    d->card_inside = 1;
-    d->position = position;
-    return SM_SUCCESS;
+    return module && !has_module(module) ? SM_MODULE_NOT_EXIST : SM_SUCCESS;
 }
 
 EXPORT uint32_t Smart70_CardEject(void *handle, uint8_t module)
 {
-    device *d = handle;
-    uint32_t err = check(d, 1);
+    uint32_t err = check(handle, 1);
     if (err != SM_SUCCESS)
         return err;
-    if (module && !has_module(module))
-        return SM_MODULE_NOT_EXIST;
-    d->card_inside = 0;
-    return SM_SUCCESS;
+    return module && !has_module(module) ? SM_MODULE_NOT_EXIST : SM_SUCCESS;
 }

@@ -13,7 +13,6 @@ namespace libPCSC.DesFire
     {
         private const byte STATUS_OK = 0x00;
         private const byte STATUS_MORE = 0xAF;
-        private const byte STATUS_AUTHENTICATION_ERROR = 0xAE;
         private const byte STATUS_INTEGRITY_ERROR = 0x1E;
 
         /// <summary>
