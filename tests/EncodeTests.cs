@@ -26,6 +26,9 @@ public class EncodeTests
         $"<BinaryData>{string.Concat(Enumerable.Range(0, 100).Select(i => i.ToString("X2")))}</BinaryData>" +
         "</FileBinaryData></FileBinaryDataList></DesfireBinaryData>";
 
+    // The tests write code.dat before PrintCodeMaster, which makes the data folder, is created.
+    public EncodeTests() => Directory.CreateDirectory("data");
+
     private static ErrorCode Encode(string uid, string keyA, string keyB = "", bool formatPicc = false)
     {
         using var master = new PrintCodeMaster();
