@@ -1,7 +1,9 @@
 using System.Diagnostics;
 using libCardPrinter;
 using libCardPrinter.Printer;
+using libCardPrinter.PrinterAPI.Evolis;
 using libCardPrinter.PrinterAPI.Idp;
+using EvolisHelpers = libCardPrinter.PrinterAPI.Evolis.Helpers;
 using Xunit;
 
 namespace PrintCode.Tests;
@@ -81,10 +83,12 @@ public class PrinterTests
         Assert.False(PrinterManager.IsPrinterSupported("Nobody"));
     }
 
-    [Fact]
-    public async Task WaitForPrinterReadyReturnsOnAReadyPrinter()
+    [Theory]
+    [InlineData("Magicard_Enduro")]
+    [InlineData("Evolis_Primacy")]
+    public async Task WaitForPrinterReadyReturnsOnAReadyPrinter(string queue)
     {
-        var printer = PrinterManager.Create("Magicard_Enduro");
+        var printer = PrinterManager.Create(queue);
         Assert.True(printer.Connect());
         try
         {
@@ -95,6 +99,15 @@ public class PrinterTests
         {
             printer.Disconnect();
         }
+    }
+
+    [Fact]
+    public void EvolisMinorStateMapsToItsOwnStatusAlone()
+    {
+        Assert.Equal(DeviceStatus.Ready, EvolisHelpers.MapMinorState(MinorState.PrinterReady));
+        Assert.Equal(DeviceStatus.DoorOpen, EvolisHelpers.MapMinorState(MinorState.DefCoverOpen));
+        Assert.Equal(DeviceStatus.Offline, EvolisHelpers.MapMinorState(MinorState.PrinterOffline));
+        Assert.Equal(DeviceStatus.UnsupportedDevice, EvolisHelpers.MapMinorState(MinorState.PrinterUnknown));
     }
 
     [Fact]

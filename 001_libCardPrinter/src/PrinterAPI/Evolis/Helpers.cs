@@ -71,392 +71,391 @@ internal static class Helpers
     /// <returns></returns>
     public static DeviceStatus MapMinorState(MinorState minorState)
         {
-            // Starts at Unknown, which is zero, so each matching state below adds its bit and
-            // several statuses can be reported together.
+            // Starts at Unknown, which is zero, and the check that equals the state adds its status.
             DeviceStatus status = DeviceStatus.Unknown;
-            if (minorState.HasFlag(MinorState.PrinterUnknown))
+            if (minorState == MinorState.PrinterUnknown)
             {
                 status |= DeviceStatus.UnsupportedDevice;
             }
 
-            if (minorState.HasFlag(MinorState.PrinterUnknown))
+            if (minorState == MinorState.PrinterUnknown)
             {
                 status |= DeviceStatus.UnsupportedDevice;
             }
 
             // Both an offline printer and disabled status supervision are reported as Offline.
-            if (minorState.HasFlag(MinorState.PrinterOffline))
+            if (minorState == MinorState.PrinterOffline)
             {
                 status |= DeviceStatus.Offline;
             }
 
-            if (minorState.HasFlag(MinorState.PrinterStatusDisabled))
+            if (minorState == MinorState.PrinterStatusDisabled)
             {
                 status |= DeviceStatus.Offline;
             }
 
-            if (minorState.HasFlag(MinorState.PrinterReady))
+            if (minorState == MinorState.PrinterReady)
             {
                 status |= DeviceStatus.Ready;
             }
 
-            if (minorState.HasFlag(MinorState.Busy))
+            if (minorState == MinorState.Busy)
             {
                 status |= DeviceStatus.Busy;
             }
 
             // Laminator cleaning counts as Busy, but the cleaning states further down are reported
             // as Error.
-            if (minorState.HasFlag(MinorState.InfLamiCleaning))
+            if (minorState == MinorState.InfLamiCleaning)
             {
                 status |= DeviceStatus.Busy;
             }
 
             // Every cover, receptacle, reject box and feeder opening state collapses into the
             // single DoorOpen bit.
-            if (minorState.HasFlag(MinorState.DefLamiCoverOpen))
+            if (minorState == MinorState.DefLamiCoverOpen)
             {
                 status |= DeviceStatus.DoorOpen;
             }
 
-            if (minorState.HasFlag(MinorState.ErrLamiCoverOpen))
+            if (minorState == MinorState.ErrLamiCoverOpen)
             {
                 status |= DeviceStatus.DoorOpen;
             }
 
-            if (minorState.HasFlag(MinorState.DefCoverOpen))
+            if (minorState == MinorState.DefCoverOpen)
             {
                 status |= DeviceStatus.DoorOpen;
             }
 
-            if (minorState.HasFlag(MinorState.DefReceptacleOpen))
+            if (minorState == MinorState.DefReceptacleOpen)
             {
                 status |= DeviceStatus.DoorOpen;
             }
 
-            if (minorState.HasFlag(MinorState.ErrRejectBoxCoverOpen))
+            if (minorState == MinorState.ErrRejectBoxCoverOpen)
             {
                 status |= DeviceStatus.DoorOpen;
             }
 
-            if (minorState.HasFlag(MinorState.AvansiaDefCoverOpen))
+            if (minorState == MinorState.AvansiaDefCoverOpen)
             {
                 status |= DeviceStatus.DoorOpen;
             }
 
-            if (minorState.HasFlag(MinorState.AvansiaErrCoverOpen))
+            if (minorState == MinorState.AvansiaErrCoverOpen)
             {
                 status |= DeviceStatus.DoorOpen;
             }
 
-            if (minorState.HasFlag(MinorState.DefFeederOpen))
+            if (minorState == MinorState.DefFeederOpen)
             {
                 status |= DeviceStatus.DoorOpen;
             }
 
-            if (minorState.HasFlag(MinorState.ErrFeederOpen))
+            if (minorState == MinorState.ErrFeederOpen)
             {
                 status |= DeviceStatus.DoorOpen;
             }
 
-            if (minorState.HasFlag(MinorState.ErrCoverOpen))
+            if (minorState == MinorState.ErrCoverOpen)
             {
                 status |= DeviceStatus.DoorOpen;
             }
 
-            if (minorState.HasFlag(MinorState.DefRejectBoxCoverOpen))
+            if (minorState == MinorState.DefRejectBoxCoverOpen)
             {
                 status |= DeviceStatus.DoorOpen;
             }
 
             // These cleaning states add Error, not Busy.
-            if (minorState.HasFlag(MinorState.InfLamiCleaningRunning))
+            if (minorState == MinorState.InfLamiCleaningRunning)
             {
                 status |= DeviceStatus.Error;
             }
 
-            if (minorState.HasFlag(MinorState.InfCleaning))
+            if (minorState == MinorState.InfCleaning)
             {
                 status |= DeviceStatus.Error;
             }
 
-            if (minorState.HasFlag(MinorState.InfCleaningAdvanced))
+            if (minorState == MinorState.InfCleaningAdvanced)
             {
                 status |= DeviceStatus.Error;
             }
 
-            if (minorState.HasFlag(MinorState.InfCleaningRunning))
+            if (minorState == MinorState.InfCleaningRunning)
             {
                 status |= DeviceStatus.Error;
             }
 
             // A near-empty feeder is InputLow. The empty-feeder states below are InputEmpty.
-            if (minorState.HasFlag(MinorState.InfFeederNearEmpty))
+            if (minorState == MinorState.InfFeederNearEmpty)
             {
                 status |= DeviceStatus.InputLow;
             }
 
-            if (minorState.HasFlag(MinorState.DefFeederEmpty))
+            if (minorState == MinorState.DefFeederEmpty)
             {
                 status |= DeviceStatus.InputEmpty;
             }
 
-            if (minorState.HasFlag(MinorState.ErrFeederEmpty))
+            if (minorState == MinorState.ErrFeederEmpty)
             {
                 status |= DeviceStatus.InputEmpty;
             }
 
-            if (minorState.HasFlag(MinorState.AvansiaDefFeederEmpty))
+            if (minorState == MinorState.AvansiaDefFeederEmpty)
             {
                 status |= DeviceStatus.InputEmpty;
             }
 
-            if (minorState.HasFlag(MinorState.AvansiaErrFeederEmpty))
+            if (minorState == MinorState.AvansiaErrFeederEmpty)
             {
                 status |= DeviceStatus.InputEmpty;
             }
 
 
             // Printing, retransfer and laminating runs are all reported as Printing.
-            if (minorState.HasFlag(MinorState.InfPrintingRunning))
+            if (minorState == MinorState.InfPrintingRunning)
             {
                 status |= DeviceStatus.Printing;
             }
 
 
-            if (minorState.HasFlag(MinorState.InfRetransferRunning))
+            if (minorState == MinorState.InfRetransferRunning)
             {
                 status |= DeviceStatus.Printing;
             }
 
-            if (minorState.HasFlag(MinorState.InfLaminatingRunning))
+            if (minorState == MinorState.InfLaminatingRunning)
             {
                 status |= DeviceStatus.Printing;
             }
 
-            if (minorState.HasFlag(MinorState.InfSleepMode))
+            if (minorState == MinorState.InfSleepMode)
             {
                 status |= DeviceStatus.PowerSave;
             }
 
-            if (minorState.HasFlag(MinorState.InfSleepModeFull))
+            if (minorState == MinorState.InfSleepModeFull)
             {
                 status |= DeviceStatus.PowerSave;
             }
 
-            if (minorState.HasFlag(MinorState.InfHeating))
+            if (minorState == MinorState.InfHeating)
             {
                 status |= DeviceStatus.WarmingUp;
             }
 
-            if (minorState.HasFlag(MinorState.DefCooling))
+            if (minorState == MinorState.DefCooling)
             {
                 status |= DeviceStatus.CoolingDown;
             }
 
-            if (minorState.HasFlag(MinorState.ErrClearEnded))
+            if (minorState == MinorState.ErrClearEnded)
             {
                 status |= DeviceStatus.Error;
             }
 
             // A low ribbon is RibbonLow. Every ended or missing ribbon state is RibbonEmpty.
-            if (minorState.HasFlag(MinorState.InfRibbonLow))
+            if (minorState == MinorState.InfRibbonLow)
             {
                 status |= DeviceStatus.RibbonLow;
             }
-            if (minorState.HasFlag(MinorState.DefNoRibbon))
+            if (minorState == MinorState.DefNoRibbon)
             {
                 status |= DeviceStatus.RibbonEmpty;
             }
-            if (minorState.HasFlag(MinorState.DefRibbonEnded))
+            if (minorState == MinorState.DefRibbonEnded)
             {
                 status |= DeviceStatus.RibbonEmpty;
             }
-            if (minorState.HasFlag(MinorState.ErrRibbonEnded))
+            if (minorState == MinorState.ErrRibbonEnded)
             {
                 status |= DeviceStatus.RibbonEmpty;
             }
-            if (minorState.HasFlag(MinorState.AvansiaDefRibbonEnded))
+            if (minorState == MinorState.AvansiaDefRibbonEnded)
             {
                 status |= DeviceStatus.RibbonEmpty;
             }
-            if (minorState.HasFlag(MinorState.AvansiaErrRibbonEnded))
+            if (minorState == MinorState.AvansiaErrRibbonEnded)
             {
                 status |= DeviceStatus.RibbonEmpty;
             }
-            if (minorState.HasFlag(MinorState.AvansiaDefRibbonFilmEnded))
+            if (minorState == MinorState.AvansiaDefRibbonFilmEnded)
             {
                 status |= DeviceStatus.RibbonEmpty;
             }
-            if (minorState.HasFlag(MinorState.AvansiaErrRibbonFilmEnded))
+            if (minorState == MinorState.AvansiaErrRibbonFilmEnded)
             {
                 status |= DeviceStatus.RibbonEmpty;
             }
             // Bad, unknown, wrong-zone, removed and unsupported ribbons all become RibbonError.
-            if (minorState.HasFlag(MinorState.ErrBadRibbon))
+            if (minorState == MinorState.ErrBadRibbon)
             {
                 status |= DeviceStatus.RibbonError;
             }
 
-            if (minorState.HasFlag(MinorState.InfUnknownRibbon1))
+            if (minorState == MinorState.InfUnknownRibbon1)
             {
                 status |= DeviceStatus.RibbonError;
             }
 
-            if (minorState.HasFlag(MinorState.InfUnknownRibbon2))
+            if (minorState == MinorState.InfUnknownRibbon2)
             {
                 status |= DeviceStatus.RibbonError;
             }
 
-            if (minorState.HasFlag(MinorState.InfWrongZoneRibbon))
+            if (minorState == MinorState.InfWrongZoneRibbon)
             {
                 status |= DeviceStatus.RibbonError;
             }
 
-            if (minorState.HasFlag(MinorState.DefRemoveRibbon))
+            if (minorState == MinorState.DefRemoveRibbon)
             {
                 status |= DeviceStatus.RibbonError;
             }
 
-            if (minorState.HasFlag(MinorState.ErrRibbonError))
+            if (minorState == MinorState.ErrRibbonError)
             {
                 status |= DeviceStatus.RibbonError;
             }
 
-            if (minorState.HasFlag(MinorState.AvansiaDefRibbonError))
+            if (minorState == MinorState.AvansiaDefRibbonError)
             {
                 status |= DeviceStatus.RibbonError;
             }
 
-            if (minorState.HasFlag(MinorState.AvansiaErrRibbonError))
+            if (minorState == MinorState.AvansiaErrRibbonError)
             {
                 status |= DeviceStatus.RibbonError;
             }
 
-            if (minorState.HasFlag(MinorState.AvansiaInfUnknownRibbon))
+            if (minorState == MinorState.AvansiaInfUnknownRibbon)
             {
                 status |= DeviceStatus.RibbonError;
             }
 
-            if (minorState.HasFlag(MinorState.DefUnsupportedRibbon))
+            if (minorState == MinorState.DefUnsupportedRibbon)
             {
                 status |= DeviceStatus.RibbonError;
             }
 
-            if (minorState.HasFlag(MinorState.InfLaminateLow))
+            if (minorState == MinorState.InfLaminateLow)
             {
                 status |= DeviceStatus.FilmLow;
             }
 
-            if (minorState.HasFlag(MinorState.AvansiaDefFilmEnded))
+            if (minorState == MinorState.AvansiaDefFilmEnded)
             {
                 status |= DeviceStatus.FilmEmpty;
             }
 
-            if (minorState.HasFlag(MinorState.AvansiaErrFilmEnded))
+            if (minorState == MinorState.AvansiaErrFilmEnded)
             {
                 status |= DeviceStatus.FilmEmpty;
             }
 
-            if (minorState.HasFlag(MinorState.AvansiaDefFilmError))
+            if (minorState == MinorState.AvansiaDefFilmError)
             {
                 status |= DeviceStatus.FilmError;
             }
 
-            if (minorState.HasFlag(MinorState.AvansiaErrFilmError))
+            if (minorState == MinorState.AvansiaErrFilmError)
             {
                 status |= DeviceStatus.FilmError;
             }
 
             // Mechanical, clear, track, eject, head and magnetic write faults are grouped as
             // HardwareProblem.
-            if (minorState.HasFlag(MinorState.ErrFeederError))
+            if (minorState == MinorState.ErrFeederError)
             {
                 status |= DeviceStatus.HardwareProblem;
             }
 
-            if (minorState.HasFlag(MinorState.AvansiaErrCardJam))
+            if (minorState == MinorState.AvansiaErrCardJam)
             {
                 status |= DeviceStatus.MediaJam;
             }
 
-            if (minorState.HasFlag(MinorState.ErrClearError))
+            if (minorState == MinorState.ErrClearError)
             {
                 status |= DeviceStatus.HardwareProblem;
             }
 
-            if (minorState.HasFlag(MinorState.Internalerror))
+            if (minorState == MinorState.Internalerror)
             {
                 status |= DeviceStatus.HardwareProblem;
             }
 
-            if (minorState.HasFlag(MinorState.ErrMechanical))
+            if (minorState == MinorState.ErrMechanical)
             {
                 status |= DeviceStatus.HardwareProblem;
             }
 
-            if (minorState.HasFlag(MinorState.ErrBadClear))
+            if (minorState == MinorState.ErrBadClear)
             {
                 status |= DeviceStatus.HardwareProblem;
             }
 
-            if (minorState.HasFlag(MinorState.ErrBlankTrack))
+            if (minorState == MinorState.ErrBlankTrack)
             {
                 status |= DeviceStatus.HardwareProblem;
             }
 
-            if (minorState.HasFlag(MinorState.ErrFeature))
+            if (minorState == MinorState.ErrFeature)
             {
                 status |= DeviceStatus.NotAvailable;
             }
 
-            if (minorState.HasFlag(MinorState.ErrCardOnEject))
+            if (minorState == MinorState.ErrCardOnEject)
             {
                 status |= DeviceStatus.HardwareProblem;
             }
 
-            if (minorState.HasFlag(MinorState.ErrHeadTemp))
+            if (minorState == MinorState.ErrHeadTemp)
             {
                 status |= DeviceStatus.HardwareProblem;
             }
 
-            if (minorState.HasFlag(MinorState.ErrHopperFull))
+            if (minorState == MinorState.ErrHopperFull)
             {
                 status |= DeviceStatus.OutputFull;
             }
 
-            if (minorState.HasFlag(MinorState.ErrMagneticData))
+            if (minorState == MinorState.ErrMagneticData)
             {
                 status |= DeviceStatus.Error;
             }
 
             // A missing inserted card is reported like an empty feeder, as InputEmpty.
-            if (minorState.HasFlag(MinorState.ErrNoCardInserted))
+            if (minorState == MinorState.ErrNoCardInserted)
             {
                 status |= DeviceStatus.InputEmpty;
             }
 
-            if (minorState.HasFlag(MinorState.ErrNoOption))
+            if (minorState == MinorState.ErrNoOption)
             {
                 status |= DeviceStatus.Error;
             }
 
-            if (minorState.HasFlag(MinorState.ErrReadMagnetic))
+            if (minorState == MinorState.ErrReadMagnetic)
             {
                 status |= DeviceStatus.Error;
             }
 
-            if (minorState.HasFlag(MinorState.ErrRejectBoxFull))
+            if (minorState == MinorState.ErrRejectBoxFull)
             {
                 status |= DeviceStatus.RejectFull;
             }
 
-            if (minorState.HasFlag(MinorState.ErrRetTemperature))
+            if (minorState == MinorState.ErrRetTemperature)
             {
                 status |= DeviceStatus.Temperature;
             }
 
-            if (minorState.HasFlag(MinorState.ErrWriteMagnetic))
+            if (minorState == MinorState.ErrWriteMagnetic)
             {
                 status |= DeviceStatus.HardwareProblem;
             }
@@ -464,17 +463,16 @@ internal static class Helpers
 
             // An unsupported laminate marks the device as UnsupportedDevice, the same as an
             // unknown printer.
-            if (minorState.HasFlag(MinorState.DefLaminateUnsupported))
+            if (minorState == MinorState.DefLaminateUnsupported)
             {
                 status |= DeviceStatus.UnsupportedDevice;
             }
 
-            if (minorState.HasFlag(MinorState.InfEncodingRunning))
+            if (minorState == MinorState.InfEncodingRunning)
             {
                 status |= DeviceStatus.Encoding;
             }
 
-            // The result may combine several bits, for example Busy | DoorOpen.
             return status;
         }
 
