@@ -116,10 +116,10 @@ public class PrinterTests
         // The Seaory back end maps a successful status call to an unknown device status.
         var printer = PrinterManager.Create("Seaory_S22");
 
-        var response = printer.WaitForPrinterReady(300, CancellationToken.None);
+        var response = printer.WaitForPrinterReady(1000, CancellationToken.None);
         Assert.True(response.IsError());
         Assert.Equal("The operation was cancelled.", response.Message);
-        Assert.Equal(DeviceStatus.Busy, (await printer.WaitForPrinterReadyAsync(300, CancellationToken.None)).DeviceStatus);
+        Assert.Equal(DeviceStatus.Busy, (await printer.WaitForPrinterReadyAsync(1000, CancellationToken.None)).DeviceStatus);
     }
 
     [Fact]
