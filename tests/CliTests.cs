@@ -36,6 +36,16 @@ public class CliTests
     }
 
     [Fact]
+    public void KeysAttachedToTheirFlagsAreRedactedInTheLog()
+    {
+        var output = Run("encode", "-aA0A1A2A3A4A5", "--keyb=B0B1B2B3B4B5").Output;
+
+        Assert.Contains("\"-a<redacted>\", \"--keyb=<redacted>\"", output);
+        Assert.DoesNotContain("A0A1A2A3A4A5", output);
+        Assert.DoesNotContain("B0B1B2B3B4B5", output);
+    }
+
+    [Fact]
     public void ListPrintersNamesTheQueues()
     {
         var queues = new[] { "CX7600", "Evolis_Primacy", "IDP_Smart70", "Magicard_Enduro", "Seaory_S22" };

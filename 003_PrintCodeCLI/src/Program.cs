@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Drawing.Printing;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using CommandLine;
 using PrintCode.CLI.Options;
 
@@ -52,7 +53,8 @@ internal static class Program
         {
             for (int i = 0; i < args.Length; i++)
             {
-                yield return args[i];
+                // A key attached to its flag, as in "-aKEY" or "--keya=KEY", is replaced in place.
+                yield return Regex.Replace(args[i], "^(-[ab]|--key[ab]=).+$", "$1<redacted>");
 
                 // The value after a key flag is replaced rather than logged, and the index skips
                 // it; a key flag given last simply has nothing to redact.
@@ -178,8 +180,7 @@ internal static class Program
                     encodeOptions.FormatPicc);
                 break;
 
-            // The listing verbs leave the exit code unchanged, so they report 0 even when writing
-            // the file fails.
+            // The listing verbs set the exit code only when writing the file fails.
             case ListEncodersOptions:
                 ListEncoders(master);
                 break;
@@ -220,6 +221,7 @@ internal static class Program
         catch (Exception e)
         {
             Console.WriteLine(e.Message);
+            Environment.ExitCode = (int)ErrorCode.OSWriteError;
         }
     }
 
@@ -244,6 +246,7 @@ internal static class Program
         catch (Exception e)
         {
             Console.WriteLine(e.Message);
+            Environment.ExitCode = (int)ErrorCode.OSWriteError;
         }
     }
 
