@@ -3,8 +3,8 @@
  * the id "S70-STANDIN", built from an input hopper (0x10), an encoder (0x30), the printer (0x40)
  * and a stacker (0x70), all connected and ready. Card movements need the preemption and modules
  * the device has; no card state is kept, so an eject in another process than the feed succeeds as
- * well. Structs as the maker declares them (UTF-16 strings). The preemption lives only in the
- * process.
+ * well. Structs as the maker declares them (UTF-16 strings). The preemption is the device's: one
+ * handle holds it at a time; it lives only in the process.
  */
 #include <stdint.h>
 #include <stdlib.h>
@@ -30,6 +30,8 @@ static const char ID[] = "S70-STANDIN";
 static const uint8_t MODULES[] = { 0x10, 0x30, 0x40, 0x70 };
 
 typedef struct { intptr_t preemption; } device;
+
+static device *holder; /* the handle that holds the device's preemption */
 
 static void put(WCHAR *target, const char *text)
 {
@@ -68,7 +70,7 @@ static uint32_t check(device *d, int need_preemption)
 {
     if (!d)
         return SM_INVALID_HANDLE;
-    return need_preemption && !d->preemption ? SM_PREEMPTION_FAILED : SM_SUCCESS;
+    return need_preemption && holder != d ? SM_PREEMPTION_FAILED : SM_SUCCESS;
 }
 
 EXPORT uint32_t Smart70_GetDeviceList(SMART_PRINTER_LIST *list)
@@ -97,6 +99,8 @@ EXPORT uint32_t Smart70_CloseDevice(void *handle)
 {
     if (!handle)
         return SM_INVALID_HANDLE;
+    if (holder == handle)
+        holder = NULL;
     free(handle);
     return SM_SUCCESS;
 }
@@ -139,8 +143,9 @@ EXPORT uint32_t Smart70_RequestPreemption(void *handle, intptr_t *id)
     uint32_t err = check(d, 0);
     if (err != SM_SUCCESS)
         return err;
-    if (d->preemption)
+    if (holder)
         return SM_PREEMPTION_FAILED;
+    holder = d;
     d->preemption = *id = 1;
     return SM_SUCCESS;
 }
@@ -153,6 +158,7 @@ EXPORT uint32_t Smart70_ReleasePreemption(void *handle, intptr_t id)
         return err;
     if (id != d->preemption)
         return SM_INVALID_PARAMETER;
+    holder = NULL;
     d->preemption = 0;
     return SM_SUCCESS;
 }

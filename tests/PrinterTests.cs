@@ -108,6 +108,7 @@ public class PrinterTests
         Assert.Equal(DeviceStatus.DoorOpen, EvolisHelpers.MapMinorState(MinorState.DefCoverOpen));
         Assert.Equal(DeviceStatus.Offline, EvolisHelpers.MapMinorState(MinorState.PrinterOffline));
         Assert.Equal(DeviceStatus.UnsupportedDevice, EvolisHelpers.MapMinorState(MinorState.PrinterUnknown));
+        Assert.False(EvolisHelpers.MapMinorState(MinorState.ErrMagneticData).HasFlag(DeviceStatus.Cleaning));
     }
 
     [Fact]
@@ -121,6 +122,23 @@ public class PrinterTests
         Assert.Equal("The operation was cancelled.", response.Message);
         Assert.Equal(DeviceStatus.Busy, (await printer.WaitForPrinterReadyAsync(1000, CancellationToken.None)).DeviceStatus);
     }
+
+    [Fact]
+    public void SeaorySdkStaysLoadedWhenAnotherPrinterIsCollected()
+    {
+        var printer = PrinterManager.Create("Seaory_S22");
+        CreateAndDropSeaoryPrinter();
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+
+        Assert.Contains("SeaorySDK.dll", File.ReadAllText("/proc/self/maps"));
+        Assert.True(printer.MoveCard());
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static void CreateAndDropSeaoryPrinter() => PrinterManager.Create("Seaory_S22");
 
     [Fact]
     public void IdpStatusNamesModulesAndTheirReadyBits()
@@ -151,6 +169,20 @@ public class PrinterTests
             Assert.True(response.IsError());
             Assert.Equal("Module does not exist.", response.Message);
             Assert.Throws<InvalidOperationException>(() => printer.MoveCard("10", "30-1-2"));
+
+            // Another program holds the device's preemption: the card is not moved.
+            IdpS70Sdk.OpenDevice(out var other, "S70-STANDIN", 0);
+            nint preemption = 0;
+            IdpS70Sdk.RequestPreemption(other, ref preemption);
+            try
+            {
+                Assert.Equal("Could not request preemption.", printer.MoveCard("10", "30").Message);
+            }
+            finally
+            {
+                IdpS70Sdk.ReleasePreemption(other, preemption);
+                IdpS70Sdk.CloseDevice(other);
+            }
         }
         finally
         {

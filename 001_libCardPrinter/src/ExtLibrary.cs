@@ -94,8 +94,12 @@ namespace libCardPrinter {
             return ptr;
         }
 
+        /// <summary>
+        /// Releases through SafeHandle, which frees the module once and marks it released, so the
+        /// SafeHandle finalizer that runs next does not free it again.
+        /// </summary>
         ~ExtLibrary() {
-            _ = ReleaseHandle();
+            Dispose(false);
         }
     }
 }

@@ -30,7 +30,7 @@ public enum DeviceStatus
     Initializing = 0x00010000,
     WarmingUp = 0x00020000,
     CoolingDown = 0x00040000,
-    Cleaning = 0x00000400,
+    Cleaning = unchecked((int)0x80000000),
     RibbonLow = 0x80000,
     RibbonEmpty = 0x00100000,
     FilmLow = 0x4000000,

@@ -25,6 +25,8 @@ namespace libCardPrinter.PrinterAPI.Evolis
 
         public override Response Connect()
         {
+            // A handle from an earlier Connect is closed first, so it is not lost.
+            Disconnect();
             // The handle is stored before the status is read. If the open fails, GetPrinterStatus
             // sees a zero handle and reports offline.
             _handle = EvolisSdk.OpenWithMode(PrinterName, OpenMode.Direct);

@@ -303,9 +303,10 @@ namespace libCardPrinter.PrinterAPI.Idp
             };
 
             CheckHandle();
-            // The result of RequestPreemption is not checked. If the preemption was not granted,
-            // ReleasePreemption throws after the move and the move's error code is never returned.
-            RequestPreemption();
+            // Without the preemption the card is not moved, and there is nothing to release.
+            if (!RequestPreemption()) {
+                return Response.Error("Could not request preemption.");
+            }
             var err = IdpS70Sdk.CardMovePosition(_handle, _cardPosition, id);
             ReleasePreemption();
 
@@ -327,7 +328,9 @@ namespace libCardPrinter.PrinterAPI.Idp
         private Response MoveCard(byte sourceId, byte sourceOpt, byte targetId, byte targetOpt)
         {
             CheckHandle();
-            RequestPreemption();
+            if (!RequestPreemption()) {
+                return Response.Error("Could not request preemption.");
+            }
             var err = IdpS70Sdk.CardMove2(_handle, sourceId, sourceOpt, targetId, targetOpt, 0);
             // A successful move records the target module as the card position. A failed move
             // records 0, which means the position is unknown.
@@ -339,7 +342,9 @@ namespace libCardPrinter.PrinterAPI.Idp
         private Response EjectCard(byte sourceId)
         {
             CheckHandle();
-            RequestPreemption();
+            if (!RequestPreemption()) {
+                return Response.Error("Could not request preemption.");
+            }
             var err = IdpS70Sdk.CardEject(_handle, sourceId);
             // The position is reset to 0 only on success. After a failed eject the card is still
             // taken to be where it was.

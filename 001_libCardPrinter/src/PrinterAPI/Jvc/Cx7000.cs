@@ -67,7 +67,8 @@ internal class Cx7000 : CardPrinter
             var result = 0;
 
             // A 0/0 pair means no address was given, so the driver searches for one and writes it
-            // back through the refs. After Disconnect the pair is -1/-1, so no rescan happens.
+            // back through the refs. Disconnect resets the pair to 0/0, so a new Connect scans
+            // again.
             if (this._slot == 0 && this._id == 0)
             {
                 result = this._sdk.ScanPrinter(ref this._slot, ref this._id);
@@ -82,10 +83,9 @@ internal class Cx7000 : CardPrinter
 
         public override Printer.Response Disconnect()
         {
-            // -1/-1 keeps the pair from reading as 0/0, which would make the next Connect scan
-            // again.
-            this._slot = -1;
-            this._id = -1;
+            // 0/0 makes the next Connect scan for the printer again.
+            this._slot = 0;
+            this._id = 0;
             this.IsConnected = false;
 
             return Printer.Response.Info("The device was disconnected.", DeviceStatus.Unknown);

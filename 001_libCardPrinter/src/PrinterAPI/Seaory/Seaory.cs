@@ -83,7 +83,9 @@ internal class Seaory : CardPrinter
     public override Response GetPrinterStatus()
     {
         uint status = 0;
-        // The Response is built from the call's return code.
-        return Helpers.MapResponseCode(_sdk.GetPrinterStatus(PrinterName, ref status));
+        // The Response is built from the call's return code, or when the call succeeds, from the
+        // status it reports, which uses the same codes.
+        var result = _sdk.GetPrinterStatus(PrinterName, ref status);
+        return Helpers.MapResponseCode(result != 0 ? result : status);
     }
 }

@@ -7,6 +7,11 @@ using libCardPrinter.Printer;
 
 namespace libCardPrinter.PrinterAPI.Evolis.Direct
 {
+    // The SDK's own types, which the enclosing namespace's enums of the same names would hide.
+    using CardPos = global::Evolis.CardPos;
+    using OpenMode = global::Evolis.OpenMode;
+    using ReturnCode = global::Evolis.ReturnCode;
+
     /// <summary>
     /// Back end that drives the printer through the vendor SDK and keeps one open connection.
     /// </summary>
@@ -58,9 +63,8 @@ namespace libCardPrinter.PrinterAPI.Evolis.Direct
 
             if (!_connection.GetState(out State state))
             {
-                // res is OK here, so the message describes OK even though reading the state
-                // failed.
-                LastResponse = PrinterResponse.Error("SDK-Error", EvolisDirectSdk.GetSdkStatusMessage(res));
+                // The error is read again, since the failed state read sets its own.
+                LastResponse = PrinterResponse.Error("SDK-Error", EvolisDirectSdk.GetSdkStatusMessage(_connection.GetLastError()));
                 return;
             }
 
@@ -78,7 +82,8 @@ namespace libCardPrinter.PrinterAPI.Evolis.Direct
 
         public PrinterResponse Connect()
         {
-            // A new connection replaces any earlier one without closing it.
+            // An earlier connection is closed before the new one replaces it.
+            _connection?.Close();
             _connection = new Connection(PrinterName, OpenMode.NORMAL);
             SetLastResponse();
             return LastResponse;
@@ -86,10 +91,11 @@ namespace libCardPrinter.PrinterAPI.Evolis.Direct
 
         public PrinterResponse Disconnect()
         {
-            // The connection object is kept after closing, so the next status reads go through the
-            // closed connection.
+            // The closed connection is dropped after its last status read, so later calls report no
+            // connection.
             _connection?.Close();
             SetLastResponse();
+            _connection = null;
             return LastResponse;
         }
 

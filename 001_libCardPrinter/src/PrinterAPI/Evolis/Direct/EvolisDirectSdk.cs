@@ -2,6 +2,9 @@ using Evolis;
 
 namespace libCardPrinter.PrinterAPI.Evolis.Direct;
 
+// The SDK's return codes, which the enclosing namespace's ReturnCode would hide.
+using ReturnCode = global::Evolis.ReturnCode;
+
 /// <summary>
 /// Maps Evolis SDK return codes to readable English text. This is a pure lookup with no side
 /// effects, so it can be called from any thread and for any code, including SUCCESS.

@@ -123,12 +123,14 @@ namespace libCardPrinter.PrinterAPI.Evolis.Managed
                 pipeClient.Write(outBuffer, 0, outBuffer.Length);
 
                 // Replies longer than the buffer are read in 1024-byte chunks until the message is
-                // complete; a multi-byte UTF-8 character split across chunks can decode wrongly.
+                // complete; the decoder keeps a multi-byte UTF-8 character split across chunks.
                 var inBuffer = new byte[1024];
+                var decoder = Encoding.UTF8.GetDecoder();
+                var chars = new char[Encoding.UTF8.GetMaxCharCount(inBuffer.Length)];
                 do
                 {
                     var length = pipeClient.Read(inBuffer, 0, inBuffer.Length);
-                    response += Encoding.UTF8.GetString(inBuffer, 0, length);
+                    response += new string(chars, 0, decoder.GetChars(inBuffer, 0, length, chars, 0));
                 } while (!pipeClient.IsMessageComplete);
 
                 return response;
