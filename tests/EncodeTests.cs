@@ -70,6 +70,19 @@ public class EncodeTests
     }
 
     [Fact]
+    public void ClassicSectorGetsOnlyTheBlocksGivenInLowerCaseHex()
+    {
+        var card = TestCard.Place($"classic1k {CLASSIC_UID}");
+        File.WriteAllText(PrintCodeMaster.CODE_DAT,
+            "<MifareBinaryData><BlockBinaryDataList><BlockBinaryData><SectorID>1</SectorID><BlockID>1</BlockID>" +
+            "<BinaryData>a0a1a2a3a4a5a6a7a8a9aaabacadaeaf</BinaryData></BlockBinaryData></BlockBinaryDataList></MifareBinaryData>");
+
+        Assert.Equal(ErrorCode.Success, Encode(CLASSIC_UID, KEY_A, KEY_B));
+        Assert.Equal("A0A1A2A3A4A5A6A7A8A9AAABACADAEAF", Line(card, "block 5"));
+        Assert.Equal(new string('0', 32), Line(card, "block 4"));
+    }
+
+    [Fact]
     public void ClassicSectorWithReadOnlyDataFailsToEncode()
     {
         // Data blocks C1C2C3 = 010: read with A or B, never written.
@@ -114,6 +127,9 @@ public class EncodeTests
     [InlineData(CLASSIC_UID, "", "<MifareBinaryData><BlockBinaryDataList/></MifareBinaryData>", ErrorCode.KeyNotFound)]
     [InlineData(CLASSIC_UID, "A0A1A2A3A4", "<MifareBinaryData><BlockBinaryDataList/></MifareBinaryData>", ErrorCode.KeyAWrongLen)]
     [InlineData(CLASSIC_UID, KEY_A, "<MifareBinaryData/>", ErrorCode.DataMalformed)]
+    [InlineData(CLASSIC_UID, KEY_A, "<MifareBinaryData><BlockBinaryDataList><BlockBinaryData><SectorID>1</SectorID>" +
+                                    "<BlockID>0</BlockID><BinaryData>ABC</BinaryData></BlockBinaryData></BlockBinaryDataList></MifareBinaryData>",
+        ErrorCode.DataMalformed)]
     public void HarmlessMistakesEndWithTheirCode(string uid, string keyA, string data, ErrorCode expected)
     {
         TestCard.Place($"classic1k {CLASSIC_UID}");
@@ -125,11 +141,14 @@ public class EncodeTests
         Assert.Equal(((int)expected).ToString(), TestCard.ErrorCode());
     }
 
-    [Fact]
-    public void DesFireRootNodeMissingIsMalformed()
+    [Theory]
+    [InlineData("<DesfireBinaryData/>")]
+    [InlineData("<DesfireBinaryData><FileBinaryDataList><FileBinaryData><FileID>1</FileID><StartAddress>0</StartAddress>" +
+                "<BinaryData>0102030</BinaryData></FileBinaryData></FileBinaryDataList></DesfireBinaryData>")]
+    public void DesFireRootNodeMissingIsMalformed(string data)
     {
         TestCard.Place($"desfire {DESFIRE_UID}");
-        File.WriteAllText(PrintCodeMaster.CODE_DAT, "<DesfireBinaryData/>");
+        File.WriteAllText(PrintCodeMaster.CODE_DAT, data);
 
         Assert.Equal(ErrorCode.DataMalformed, Encode(DESFIRE_UID, AMK));
     }

@@ -49,6 +49,33 @@ public class PrintCodeMasterTests
     }
 
     [Fact]
+    public void EmptyBytesGiveAnEmptyHexString()
+    {
+        Assert.Equal("", Array.Empty<byte>().ToHexString());
+    }
+
+    [Fact]
+    public void VerboseMessagesReachTheLogAtTheLowestLevel()
+    {
+        var marker = Guid.NewGuid().ToString("N");
+        Logger.LogLevel = LogLevel.Trace;
+        try
+        {
+            Logger.Verbose("Verbose {marker}", marker);
+        }
+        finally
+        {
+            Logger.LogLevel = LogLevel.InfoLevel;
+        }
+
+        Assert.Contains(Directory.GetFiles("log"), file =>
+        {
+            using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+            return reader.ReadToEnd().Contains(marker);
+        });
+    }
+
+    [Fact]
     public void FeedWithoutPrinterNameIsInvalid()
     {
         using var master = new PrintCodeMaster();

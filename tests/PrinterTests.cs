@@ -28,6 +28,13 @@ public class PrinterTests
     }
 
     [Fact]
+    public void FeedOfANameThatIsNoQueueIsNotConnected()
+    {
+        using var master = new PrintCodeMaster();
+        Assert.Equal(ErrorCode.PrinterNotConnected, master.FeedCard("Nobody"));
+    }
+
+    [Fact]
     public void JvcPrinterWithoutItsDllIsNotConnected()
     {
         using var master = new PrintCodeMaster();

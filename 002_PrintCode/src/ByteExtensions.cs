@@ -14,10 +14,10 @@ public static class ByteExtensions
     [PublicAPI]
     public static string ToHexString(this byte[] data)
     {
-        // Each byte becomes two uppercase hex digits, e.g. { 0x0A, 0xFF } gives "0AFF"; null
-        // yields an empty string.
+        // Each byte becomes two uppercase hex digits, e.g. { 0x0A, 0xFF } gives "0AFF"; null or
+        // an empty array yields an empty string.
         return data != null
-            ? data.Select(b => b.ToString("X2", CultureInfo.InvariantCulture)).Aggregate((s1, s2) => s1 + s2)
+            ? data.Select(b => b.ToString("X2", CultureInfo.InvariantCulture)).Aggregate("", (s1, s2) => s1 + s2)
             : "";
     }
 

@@ -17,11 +17,12 @@ public static class Logger
 
     static Logger()
     {
-        // Both sinks accept Debug and above; the real filtering is done by LogLevel in the wrapper
-        // methods. Files roll daily and at 1 GiB (1073741824 bytes).
+        // The logger and both sinks accept every level; the real filtering is done by LogLevel in
+        // the wrapper methods. Files roll daily and at 1 GiB (1073741824 bytes).
         CoreLogger = new LoggerConfiguration()
-            .WriteTo.Console(LogEventLevel.Debug, LOG_TEMPLATE)
-            .WriteTo.File(LOGFILE_NAME, LogEventLevel.Debug, LOG_TEMPLATE, fileSizeLimitBytes: 1073741824,
+            .MinimumLevel.Verbose()
+            .WriteTo.Console(LogEventLevel.Verbose, LOG_TEMPLATE)
+            .WriteTo.File(LOGFILE_NAME, LogEventLevel.Verbose, LOG_TEMPLATE, fileSizeLimitBytes: 1073741824,
                 rollingInterval: RollingInterval.Day, rollOnFileSizeLimit: true)
             .CreateLogger();
     }

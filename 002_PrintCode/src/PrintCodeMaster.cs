@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -88,7 +89,7 @@ public class PrintCodeMaster : IDisposable
             // creates a printer object that works with the supplied printer name
             _printer = PrinterManager.Create(printerName);
         }
-        catch (Exception e) when (e is DllNotFoundException or NotSupportedException or TimeoutException)
+        catch (Exception e) when (e is DllNotFoundException or NotSupportedException or TimeoutException or Win32Exception)
         {
             Logger.Error("Exception while creating CardPrinter object: {msg}", e.Message);
             return ErrorCode.PrinterInvalid;
@@ -226,6 +227,8 @@ public class PrintCodeMaster : IDisposable
 
         // The card type decides which encoder is built and is remembered for logging.
         _type = DetectCard(getAtr);
+        // An encoder from an earlier call is disposed before it is replaced.
+        _smartCardEncoder?.Dispose();
 
         switch (_type)
         {
@@ -396,9 +399,7 @@ public class PrintCodeMaster : IDisposable
             if (errorCode != ErrorCode.Success)
             {
                 Logger.Error("Encoder-Error: {errorCode}", errorCode);
-                // Ejects the card even in printer simulation; EjectCard is called without the
-                // simulate flag.
-                EjectCard(printerName);
+                EjectCard(printerName, simulatePrinter);
             }
             else
             {
@@ -475,7 +476,8 @@ public class PrintCodeMaster : IDisposable
 
     public void Dispose()
     {
-        // Only the encoder is disposed; the printer session is closed by CloseSession.
+        // The printer session, if one is still open, is closed as well.
+        CloseSession();
         _smartCardEncoder?.Dispose();
     }
 }

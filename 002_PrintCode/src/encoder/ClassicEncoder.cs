@@ -113,12 +113,15 @@ namespace PrintCode.encoder
 
                 byte blockID;
                 byte sectorID;
+                byte[] dataBlock;
                 try
                 {
                     // Byte.Parse rejects anything outside 0..255, so an out-of-range sector or
                     // block number ends as DataMalformed here.
                     blockID = Byte.Parse((string)blockNode.InnerText, CultureInfo.InvariantCulture);
                     sectorID = Byte.Parse((string)sectorNode.InnerText, CultureInfo.InvariantCulture);
+                    // Bad hex, such as an odd number of digits, ends as DataMalformed too.
+                    dataBlock = StringToByteArray(dataNode.InnerText);
                 }
                 catch (Exception e)
                 {
@@ -126,9 +129,6 @@ namespace PrintCode.encoder
                     return ErrorCode.DataMalformed;
                 }
 
-                // Bad hex throws here, outside the try block, so an odd-length string reaches the
-                // caller as an exception.
-                byte[] dataBlock = StringToByteArray(dataNode.InnerText);
                 // Entries that share a SectorID are merged into one Sector, and a repeated BlockID
                 // overwrites the earlier data.
                 if (!dict.TryGetValue(sectorID, out var sector))
@@ -427,11 +427,10 @@ namespace PrintCode.encoder
             // Lets write the actual data to the card
             foreach (var w in sectorList)
             {
-                // All three data blocks are written, so every sector listed in the XML needs data
-                // for blocks 0-2, or Write receives null.
+                // Only the data blocks the XML supplies are written; the others keep their data.
                 for (byte b = 0; b < 3; b++)
                 {
-                    if (!WriteBlock(w, b, true))
+                    if (w.Data[b] != null && !WriteBlock(w, b, true))
                         return false;
                 }
 

@@ -146,9 +146,9 @@ namespace PrintCode.encoder
                 return false;
             }
 
-            data = StringToByteArray(dataNode.InnerText);
             try
             {
+                data = StringToByteArray(dataNode.InnerText);
                 fileOffset = int.Parse(addrNode.InnerText, CultureInfo.InvariantCulture);
                 fileId = byte.Parse(idNode.InnerText, CultureInfo.InvariantCulture);
             }

@@ -31,9 +31,8 @@ namespace PrintCode.encoder
 
         public override int GetHashCode()
         {
-            // Keys that are Equals can still hash differently because KeyNo and KeyVersion are
-            // mixed in, so this type is unfit as a dictionary key.
-            return (((Key != null ? Key.GetHashCode() : 0) * 397) ^ KeyNo) * 397 ^ KeyVersion;
+            // Only Key is hashed, as only Key takes part in equality.
+            return Key != null ? Key.GetHashCode() : 0;
         }
 
         public static bool operator ==(SCardKey left, SCardKey right)

@@ -23,8 +23,8 @@ namespace PrintCode.encoder
 
         public static byte[] StringToByteArray(string hex)
         {
-            // An odd digit count throws a plain Exception, which the callers shown here do not
-            // catch.
+            // An odd digit count throws a plain Exception, which the callers report as
+            // DataMalformed.
             if (hex.Length % 2 == 1)
                 throw new Exception("The binary key cannot have an odd number of digits");
 
@@ -41,9 +41,8 @@ namespace PrintCode.encoder
         private static int GetHexVal(char hex)
         {
             var val = (int)hex;
-            // Only digits and uppercase A-F map correctly; for example, 'A' (65) gives 10, while
-            // 'a' gives 42, which silently corrupts the data.
-            return val - (val < 58 ? 48 : 55);
+            // Digits, A-F and a-f map to their values; for example, 'A' (65) and 'a' (97) give 10.
+            return val - (val < 58 ? 48 : val < 97 ? 55 : 87);
         }
 
 
