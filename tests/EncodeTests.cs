@@ -145,7 +145,7 @@ public class EncodeTests
     [InlineData("<DesfireBinaryData/>")]
     [InlineData("<DesfireBinaryData><FileBinaryDataList><FileBinaryData><FileID>1</FileID><StartAddress>0</StartAddress>" +
                 "<BinaryData>0102030</BinaryData></FileBinaryData></FileBinaryDataList></DesfireBinaryData>")]
-    public void DesFireRootNodeMissingIsMalformed(string data)
+    public void DesFireDataThatCannotBeReadIsMalformed(string data)
     {
         TestCard.Place($"desfire {DESFIRE_UID}");
         File.WriteAllText(PrintCodeMaster.CODE_DAT, data);
