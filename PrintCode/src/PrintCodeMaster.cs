@@ -64,14 +64,12 @@ public class PrintCodeMaster : IDisposable
         if (keyA != null)
         {
             // Key A always gets KeyNo 0 and key B KeyNo 1, whatever order they end up in the list.
-            var sCardKeyKeyA = new SCardKey { Key = keyA.ToHexByteArray(), KeyNo = 0 };
-            _keys.Add(sCardKeyKeyA);
+            _keys.Add(new SCardKey { Key = keyA.ToHexByteArray(), KeyNo = 0 });
         }
 
         if (keyB != null)
         {
-            var sCardKeyKeyB = new SCardKey { Key = keyB.ToHexByteArray(), KeyNo = 1 };
-            _keys.Add(sCardKeyKeyB);
+            _keys.Add(new SCardKey { Key = keyB.ToHexByteArray(), KeyNo = 1 });
         }
     }
 

@@ -118,8 +118,8 @@ namespace PrintCode.encoder
                 {
                     // Byte.Parse rejects anything outside 0..255, so an out-of-range sector or
                     // block number ends as DataMalformed here.
-                    blockID = Byte.Parse((string)blockNode.InnerText, CultureInfo.InvariantCulture);
-                    sectorID = Byte.Parse((string)sectorNode.InnerText, CultureInfo.InvariantCulture);
+                    blockID = Byte.Parse(blockNode.InnerText, CultureInfo.InvariantCulture);
+                    sectorID = Byte.Parse(sectorNode.InnerText, CultureInfo.InvariantCulture);
                     // Bad hex, such as an odd number of digits, ends as DataMalformed too.
                     dataBlock = StringToByteArray(dataNode.InnerText);
                 }

@@ -46,8 +46,6 @@ namespace PrintCode.encoder
 
         public override ErrorCode SaltoEncode(XmlDocument doc)
         {
-            uint appId = AID;
-
             if (doc == null)
             {
                 Logger.Error("#XML: Null-Pointer at SaltoEncode; No XML DOC was given.");
@@ -83,13 +81,13 @@ namespace PrintCode.encoder
                     return ErrorCode.EncoderWriteError;
             }
 
-            if (!CreateAppIfNotExists(appId))
+            if (!CreateAppIfNotExists(AID))
                 return ErrorCode.EncoderWriteError;
 
-            if (!DesfireCard.SelectApplication(appId))
+            if (!DesfireCard.SelectApplication(AID))
                 return ErrorCode.EncoderWriteError;
             
-            Logger.Info($"#PCSC: Select APP      -> SUCCESS [{appId:X6}]");
+            Logger.Info($"#PCSC: Select APP      -> SUCCESS [{AID:X6}]");
 
             // A new application accepts the default key; one already on the card may accept only
             // the supplied AMK instead, so both are tried.
@@ -280,7 +278,7 @@ namespace PrintCode.encoder
             {
                 // FileSize applies only when the file is created here; an existing file keeps its
                 // own size.
-                var f = new DataFile(fileId, FileType.Standard) { FileSize = (int)fileSize };
+                var f = new DataFile(fileId, FileType.Standard) { FileSize = fileSize };
 
                 f.Communication = FILE_MODE;
                 f.AccessRights = AccessRights.GetFromValue(FILE_ACCESS);

@@ -94,8 +94,7 @@ internal sealed class Win32Printer {
 	public static Win32PrinterStatus GetPrinterStatus(string printerName) {
 		var hPrinter = OpenPrinter(printerName);
 		try {
-			var w2 = GetPrinterInfo<Win32PrinterInfo6>(hPrinter, 6);
-			return w2.Status;
+			return GetPrinterInfo<Win32PrinterInfo6>(hPrinter, 6).Status;
 		} finally {
 			if (hPrinter != nint.Zero)
 				_ = ClosePrinter(hPrinter);

@@ -25,7 +25,7 @@ internal static class Helpers
             
             // Only zero is Info. Every other code is an Error, including codes that ReturnCode
             // does not define.
-            var type = (ResponseKind)(code == 0 ? ResponseKind.Info : ResponseKind.Error);
+            var type = code == 0 ? ResponseKind.Info : ResponseKind.Error;
             // The message is looked up from the mapped enum, so an undefined code such as -9999
             // gets the Eundefined message, not one for -9999.
             var message = EvolisSdk.GetSdkStatusMessage(returnCode);

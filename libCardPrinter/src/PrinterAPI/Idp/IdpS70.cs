@@ -204,11 +204,11 @@ namespace libCardPrinter.PrinterAPI.Idp
             }
 
             var err = IdpS70Sdk.RequestPreemption(_handle, ref _preemption);
-            var hPtr = ((IntPtr)_preemption).ToInt32();
+            var preemptionId = _preemption.ToInt32();
             // The SDK can return success and still hand back 0xffff as the preemption id, so both
             // conditions must hold before the preemption counts as held. The id is cut to 32 bits
             // before the comparison.
-            _hasPreemption = err == 0 && hPtr != 0xffff;
+            _hasPreemption = err == 0 && preemptionId != 0xffff;
 
             return _hasPreemption;
         }
@@ -223,7 +223,7 @@ namespace libCardPrinter.PrinterAPI.Idp
 
             // Refuses to release an id that RequestPreemption would not have counted as held,
             // using the same zero and 0xffff sentinels.
-            if (_preemption == IntPtr.Zero || ((IntPtr)_preemption).ToInt32() == 0xffff) {
+            if (_preemption == IntPtr.Zero || _preemption.ToInt32() == 0xffff) {
                 throw new InvalidOperationException("Could not release preemption, the preemption is not valid.");
             }
 

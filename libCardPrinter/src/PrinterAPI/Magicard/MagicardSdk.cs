@@ -77,9 +77,7 @@ namespace libCardPrinter.PrinterAPI.Magicard
             // Makes a printer device context through the WINSPOOL driver. The SDK opens its
             // session on that DC rather than on a printer name.
             var hdc = CreateDC("WINSPOOL", printerName, null, IntPtr.Zero);
-            var code = OpenSession(hdc, out session, flags);
-
-            return code;
+            return OpenSession(hdc, out session, flags);
         }
 
         [DllImport(DLL_NAME, EntryPoint = "ID_OpenSession")]

@@ -23,8 +23,7 @@ internal class Seaory : CardPrinter
 
         _sdk = new SeaorySdk();
         // The version is read once here, and GetSdkVersion returns this cached string.
-        _sdk.GetSdkVersion(out var version);
-        _sdkVersion = version;
+        _sdk.GetSdkVersion(out _sdkVersion);
     }
 
     /// <summary>

@@ -57,7 +57,7 @@ namespace libCardPrinter.PrinterAPI.Evolis.Managed
 
         public string SendCommand(String device, String cmd, String timeout)
         {
-            var result = Send(SERVER_NAME, PIPE_NAME, new EvolisCmd
+            return Send(SERVER_NAME, PIPE_NAME, new EvolisCmd
             {
                 Method = "CMD.SendCommand",
                 Id = "CMD42",
@@ -68,13 +68,11 @@ namespace libCardPrinter.PrinterAPI.Evolis.Managed
                     Timeout = timeout
                 }
             });
-
-            return result;
         }
 
         public string GetStatus(String device)
         {
-            var result = Send(SERVER_NAME, PIPE_NAME, new EvolisCmd
+            return Send(SERVER_NAME, PIPE_NAME, new EvolisCmd
             {
                 Method = "CMD.GetStatus",
                 Id = "CMD54",
@@ -83,8 +81,6 @@ namespace libCardPrinter.PrinterAPI.Evolis.Managed
                     Device = device
                 }
             });
-
-            return result;
         }
 
         /// <summary>
