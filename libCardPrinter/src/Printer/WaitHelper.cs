@@ -100,7 +100,7 @@ public static class WaitHelper {
 			// The status can be busy even though the printer is actually ready.
 			// This is because the printer status byte isn't cleared reliably, after an operation.
 			// Therefore the card printer status is used in addition to <see cref="WaitForEmptyPrintQueue"/>. 
-			if (Printer.Win32Printer.GetPrinterStatus(printerName) == 0)
+			if (Printer.Win32Printer.GetPrinterStatus(printerName) == Win32PrinterStatus.Ready)
 				return true;
 			if (!ct.IsCancellationRequested)
 				await Task.Delay(stepWait, ct);
@@ -114,7 +114,7 @@ public static class WaitHelper {
 			// The status can be busy even though the printer is actually ready.
 			// This is because the printer status byte isn't cleared reliably, after an operation.
 			// Therefore the card printer status is used in addition to <see cref="WaitForEmptyPrintQueue"/>. 
-			if (Win32Printer.GetPrinterStatus(printerName) == 0)
+			if (Win32Printer.GetPrinterStatus(printerName) == Win32PrinterStatus.Ready)
 				return true;
 			if (!ct.IsCancellationRequested)
 				Thread.Sleep(stepWait);

@@ -33,7 +33,7 @@ namespace libCardPrinter.PrinterAPI.Idp
 		public static Response GetResponse(uint responseCode)
 		{
 			return new Response(
-				responseCode == 0 ? ResponseKind.Info : ResponseKind.Error,
+				responseCode == IdpS70Sdk.SM_SUCCESS ? ResponseKind.Info : ResponseKind.Error,
 				IdpS70Sdk.GetErrorMessage(responseCode),
 				DeviceStatus.Unknown);
 		}

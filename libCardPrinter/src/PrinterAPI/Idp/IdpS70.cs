@@ -144,7 +144,7 @@ namespace libCardPrinter.PrinterAPI.Idp
             // non-zero handle, IsConnected is false but CheckHandle(false) will still refuse the
             // next Connect.
             _handle = device;
-            IsConnected = err == 0;
+            IsConnected = err == IdpS70Sdk.SM_SUCCESS;
             return Helpers.GetResponse(err);
         }
 
@@ -208,7 +208,7 @@ namespace libCardPrinter.PrinterAPI.Idp
             // The SDK can return success and still hand back 0xffff as the preemption id, so both
             // conditions must hold before the preemption counts as held. The id is cut to 32 bits
             // before the comparison.
-            _hasPreemption = err == 0 && preemptionId != 0xffff;
+            _hasPreemption = err == IdpS70Sdk.SM_SUCCESS && preemptionId != 0xffff;
 
             return _hasPreemption;
         }

@@ -364,7 +364,7 @@ internal sealed class Cx7000Sdk : ExtLibrary
 
             status = new JvcPrinterStatus
             {
-                CardPresent = data[0] != 4, // 4 means sensor not detecting for card (POS_CARD_OUTLET)
+                CardPresent = data[0] != POS_CARD_OUTLET, // the sensor does not detect a card at the outlet
                 CardPosition = (JvcCardPosition)data[7],
                 LoadMode = (JvcLoadMode)(data[1] & 1),
             };
