@@ -210,10 +210,10 @@ internal static class Program
             using var fileStream = File.Open(ALL_ENCODERS_DAT, FileMode.Create);
             using var writer = new StreamWriter(fileStream);
 
-            foreach (string printer in encoders)
+            foreach (string encoder in encoders)
             {
-                Console.WriteLine($" - {printer}");
-                writer.WriteLine(printer);
+                Console.WriteLine($" - {encoder}");
+                writer.WriteLine(encoder);
             }
 
             Console.WriteLine();

@@ -205,7 +205,7 @@ public class PrintCodeMaster : IDisposable
     private ErrorCode CheckTag(string encoderName)
     {
         // The factory is created before the name check, though it is not used on that path.
-        var smartCard = new SmartCardFactory();
+        var sFactory = new SmartCardFactory();
 
         // check if parameter present else return
         if (string.IsNullOrEmpty(encoderName))
@@ -214,17 +214,17 @@ public class PrintCodeMaster : IDisposable
             return ErrorCode.EncoderNotFound;
         }
 
-        var getAtr = smartCard.GetAtr(encoderName);
-        if (getAtr == null)
+        var atr = sFactory.GetAtr(encoderName);
+        if (atr == null)
         {
             Logger.Error("Unable to obtain ATR from reader");
             return ErrorCode.EncoderNoCard;
         }
 
-        Logger.Info("Present card: ATR = {atr}", getAtr.ToHexString());
+        Logger.Info("Present card: ATR = {atr}", atr.ToHexString());
 
         // The card type decides which encoder is built and is remembered for logging.
-        _type = DetectCard(getAtr);
+        _type = DetectCard(atr);
         // An encoder from an earlier call is disposed before it is replaced.
         _smartCardEncoder?.Dispose();
 

@@ -380,22 +380,22 @@ namespace PrintCode.encoder
         /// <returns>the three condition bits (C1, C2, C3) of the block</returns>
         private static bool[] GetConditionBits(byte blockNo, IReadOnlyList<byte> c)
         {
-            var bool3 = new bool[3];
-            // Example: block 2 uses mask 0x04, so with C1 nibble 0x4 the value of bool3[0] is
+            var bits = new bool[3];
+            // Example: block 2 uses mask 0x04, so with C1 nibble 0x4 the value of bits[0] is
             // true.
             var mask = (byte)(1 << blockNo);
-            bool3[0] = (c[0] & mask) > 0;
-            bool3[1] = (c[1] & mask) > 0;
-            bool3[2] = (c[2] & mask) > 0;
+            bits[0] = (c[0] & mask) > 0;
+            bits[1] = (c[1] & mask) > 0;
+            bits[2] = (c[2] & mask) > 0;
 
-            return bool3;
+            return bits;
         }
 
         private bool WriteData(IList<Sector> sectorList)
         {
             // Trailer layout: key A in bytes 0-5, access bits in 6-9, key B in 10-15. The same
             // trailer goes to every sector.
-            var str = new byte[16];
+            var trailer = new byte[16];
 
             //Load keys
             if (!LoadKeys())
@@ -420,23 +420,23 @@ namespace PrintCode.encoder
             }
 
             // put original Keys together with the accesss bits
-            Array.Copy(Keys[0].Key, 0, str, 0, 6);
-            Array.Copy(Keys[1].Key, 0, str, 10, 6);
-            Array.Copy(CLASSIC_ACCESS_BITS, 0, str, 6, 4);
+            Array.Copy(Keys[0].Key, 0, trailer, 0, 6);
+            Array.Copy(Keys[1].Key, 0, trailer, 10, 6);
+            Array.Copy(CLASSIC_ACCESS_BITS, 0, trailer, 6, 4);
 
             // Lets write the actual data to the card
-            foreach (var w in sectorList)
+            foreach (var sector in sectorList)
             {
                 // Only the data blocks the XML supplies are written; the others keep their data.
                 for (byte b = 0; b < 3; b++)
                 {
-                    if (w.Data[b] != null && !WriteBlock(w, b, true))
+                    if (sector.Data[b] != null && !WriteBlock(sector, b, true))
                         return false;
                 }
 
                 // The trailer goes last because, once it is written, the new keys and access bits
                 // apply to the whole sector.
-                if (!WriteTrailer(w, str))
+                if (!WriteTrailer(sector, trailer))
                     return false;
             }
 

@@ -25,8 +25,8 @@ namespace PrintCode.encoder
         {
             if (obj == null)
                 return false;
-            var obj1 = obj as SCardKey?;
-            return obj1?.Key == Key;
+            var other = obj as SCardKey?;
+            return other?.Key == Key;
         }
 
         public override int GetHashCode()

@@ -105,15 +105,15 @@ namespace libCardPrinter.PrinterAPI.Evolis.Managed
 
         public PrinterResponse MoveCard(MoveDestination dest = MoveDestination.ContactlessEncoding)
         {
-            string result;
+            string command;
 
             switch (dest)
             {
                 case MoveDestination.ContactlessEncoding:
-                    result = EvolisManagedSdk.CMD_MOVE_CARD_CONTACTLESS;
+                    command = EvolisManagedSdk.CMD_MOVE_CARD_CONTACTLESS;
                     break;
                 case MoveDestination.ChipEncoding:
-                    result = EvolisManagedSdk.CMD_MOVE_CARD_CHIP;
+                    command = EvolisManagedSdk.CMD_MOVE_CARD_CHIP;
                     break;
                 case MoveDestination.MagneticEncoding:
                     throw new System.NotSupportedException();
@@ -121,7 +121,7 @@ namespace libCardPrinter.PrinterAPI.Evolis.Managed
                     throw new System.ArgumentOutOfRangeException(nameof(dest));
             }
 
-            return SendCmd(result);
+            return SendCmd(command);
         }
 
         public PrinterResponse MoveCard(string source, string target)
@@ -131,20 +131,20 @@ namespace libCardPrinter.PrinterAPI.Evolis.Managed
 
         public PrinterResponse EjectCard(EjectDestination dest = EjectDestination.Eject)
         {
-            string result;
+            string command;
             switch (dest)
             {
                 case EjectDestination.Eject:
-                    result = EvolisManagedSdk.CMD_MOVE_CARD_EJECT;
+                    command = EvolisManagedSdk.CMD_MOVE_CARD_EJECT;
                     break;
                 case EjectDestination.Reject:
-                    result = EvolisManagedSdk.CMD_MOVE_CARD_REJECT;
+                    command = EvolisManagedSdk.CMD_MOVE_CARD_REJECT;
                     break;
                 default:
                     throw new System.ArgumentOutOfRangeException(nameof(dest));
             }
 
-            return SendCmd(result);
+            return SendCmd(command);
         }
         /// <summary>
         /// Polls once a second, so timeout is roughly in seconds; zero or negative returns the
