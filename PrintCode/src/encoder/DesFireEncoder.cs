@@ -278,12 +278,12 @@ namespace PrintCode.encoder
             {
                 // FileSize applies only when the file is created here; an existing file keeps its
                 // own size.
-                var f = new DataFile(fileId, FileType.Standard) { FileSize = fileSize };
+                var file = new DataFile(fileId, FileType.Standard) { FileSize = fileSize };
 
-                f.Communication = FILE_MODE;
-                f.AccessRights = AccessRights.GetFromValue(FILE_ACCESS);
+                file.Communication = FILE_MODE;
+                file.AccessRights = AccessRights.GetFromValue(FILE_ACCESS);
 
-                if (DesfireCard.CreateStdDataFile(f))
+                if (DesfireCard.CreateStdDataFile(file))
                 {
                     Logger.Info($"#PCSC: CreateFile      -> SUCCESS [ID: 0x{fileId:X2}, Size: {fileSize} bytes]");
                 }

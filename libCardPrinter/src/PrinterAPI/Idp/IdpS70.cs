@@ -294,7 +294,7 @@ namespace libCardPrinter.PrinterAPI.Idp
         {
             // Maps each destination to the SDK's position number. Any other enum value throws
             // before the device is touched.
-            int id = dest switch
+            int position = dest switch
             {
                 MoveDestination.ChipEncoding  => 2,
                 MoveDestination.MagneticEncoding => 1,
@@ -307,7 +307,7 @@ namespace libCardPrinter.PrinterAPI.Idp
             if (!RequestPreemption()) {
                 return Response.Error("Could not request preemption.");
             }
-            var err = IdpS70Sdk.CardMovePosition(_handle, _cardPosition, id);
+            var err = IdpS70Sdk.CardMovePosition(_handle, _cardPosition, position);
             ReleasePreemption();
 
             return Helpers.GetResponse(err);
